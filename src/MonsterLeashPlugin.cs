@@ -59,7 +59,7 @@ public class MonsterLeashPlugin : BaseUnityPlugin
     private void Update() => Hooks.Sweep();
 
     /// <summary>
-    /// UnpatchSelf removes only the patches made under this plugin's Harmony id.
+    /// UnpatchAll with this plugin's Harmony id removes only the patches made under it.
     /// </summary>
-    private void OnDestroy() => _harmony?.UnpatchSelf();
+    private void OnDestroy() => _harmony?.UnpatchAll(PluginGuid);
 }
