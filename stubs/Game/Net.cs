@@ -145,6 +145,11 @@ public class ZNetView : MonoBehaviour
         if (ZNetScene.instance != null) ZNetScene.instance.m_instances[_zdo] = this;
     }
 
+    private void OnDestroy()
+    {
+        if (_zdo != null) ZNetScene.instance?.m_instances.Remove(_zdo);
+    }
+
     public bool IsValid() => _zdo != null;
     public ZDO GetZDO() => _zdo;
     internal void ResetZDO() => _zdo = null;

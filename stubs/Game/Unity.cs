@@ -30,18 +30,15 @@ namespace UnityEngine
         /// <summary>Removed at the end of the frame, as the engine does.</summary>
         public static void Destroy(Object obj) => Frames.Destroy(obj);
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Copy(original, parent, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            Copy(original, null, new Pose(position, rotation));
+
+        private static T Copy<T>(T original, Transform parent, Pose? pose) where T : Object
         {
             var go = original as GameObject ?? (original as Component)?.gameObject;
-            var copy = Frames.Clone(go, parent, out var map);
+            Frames.Clone(go, parent, pose, out var map);
             return (T)map[original];
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = Instantiate(original, null);
-            var t = copy as GameObject ?? (copy as Component)?.gameObject;
-            t.transform.SetPositionAndRotation(position, rotation);
-            return copy;
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Frames.Find<T>(false);
         public static void DontDestroyOnLoad(Object target) { }
@@ -354,17 +351,17 @@ namespace UnityEngine
 
         /// <summary>A copy of an object tree, as Instantiate makes it: every component with its public
         /// and serialized fields; references inside the tree point into the copy.</summary>
-        internal static GameObject Clone(GameObject src, Transform parent, out Dictionary<object, object> map)
+        internal static GameObject Clone(GameObject src, Transform parent, Pose? pose, out Dictionary<object, object> map)
         {
             map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = CloneTree(src, map);
             foreach (var pair in map.ToList())
                 if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map);
             copy.name = src.name + "(Clone)";
-            var s = src.transform;
             copy.transform.SetParent(parent, false);
-            copy.transform.localPosition = s.localPosition;
-            copy.transform.localRotation = s.localRotation;
+            copy.transform.localPosition = pose?.position ?? src.transform.localPosition;
+            copy.transform.localRotation = pose?.rotation ?? src.transform.localRotation;
+            copy.m_active = src.m_active;
             if (copy.activeInHierarchy) Wake(copy);
             return copy;
         }
@@ -387,8 +384,8 @@ namespace UnityEngine
                 cc.transform.SetParent(copy.transform, false);
                 cc.transform.localPosition = child.localPosition;
                 cc.transform.localRotation = child.localRotation;
+                cc.m_active = child.gameObject.m_active;
             }
-            copy.m_active = src.m_active;
             return copy;
         }
 
