@@ -262,8 +262,6 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 30f;
     protected Character m_character;
     protected ZNetView m_nview;
-    protected bool m_alerted;
-    protected Vector3 m_patrolPoint;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void Awake()
@@ -297,9 +295,10 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravated() => m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_aggravated);
     public void SetAggravated(bool aggro, AggravatedReason reason) => m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggro);
-    public void Alert() => m_alerted = true;
-    public bool IsAlerted() => m_alerted;
-    public void ResetPatrolPoint() => m_patrolPoint = transform.position;
+    /// <summary>No movement here: an alerted creature does nothing else.</summary>
+    public void Alert() { }
+    /// <summary>No patrols here either.</summary>
+    public void ResetPatrolPoint() { }
 }
 
 public class MonsterAI : BaseAI
@@ -310,7 +309,6 @@ public class MonsterAI : BaseAI
     public bool m_despawnInDay;
     public bool m_eventCreature;
     public bool m_fleeIfLowHealth;
-    private GameObject _follow;
 
     /// <summary>Keeps an enemy in sight as its target, or picks the nearest one in view.</summary>
     private void Update()
@@ -327,8 +325,8 @@ public class MonsterAI : BaseAI
     public void SetDespawnInDay(bool despawn) => m_nview.GetZDO().Set(s_despawn, despawn);
     public bool IsEventCreature() => m_nview.GetZDO().GetBool(s_event, m_eventCreature);
     public void SetEventCreature(bool despawn) => m_nview.GetZDO().Set(s_event, despawn);
-    public void SetFollowTarget(GameObject go) => _follow = go;
-    public GameObject GetFollowTarget() => _follow;
+    /// <summary>No movement here: a follow target changes nothing.</summary>
+    public void SetFollowTarget(GameObject go) { }
 }
 
 public class Tameable : MonoBehaviour, Interactable

@@ -44,7 +44,6 @@ public class ItemDrop : MonoBehaviour
         /// <summary>A copy that shares the item's SharedData, as the game's items do.</summary>
         public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, 0f, stackOverride, false);
 
         /// <summary>The game's plain tooltip: the description, then quality, weight and durability.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -318,7 +317,6 @@ public class Localization
         foreach (var kv in words) all[kv.Key] = kv.Value;
     }
 
-    public string GetSelectedLanguage() => _language;
     public void SetLanguage(string language) => _language = language;
 
     public string Localize(string text) => text == null ? null : Regex.Replace(text, @"\$([\w]+)", m =>
@@ -339,7 +337,7 @@ public static class Utils
     }
 
     public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, 0f, a.z - b.z).magnitude;
-    public static string SaveDataPath { get; private set; } = "";
-    public static void SetSaveDataPath(string path) => SaveDataPath = path;
+    /// <summary>Nothing here is saved, so where saves go changes nothing.</summary>
+    public static void SetSaveDataPath(string path) { }
     public static Camera GetMainCamera() => Camera.main;
 }

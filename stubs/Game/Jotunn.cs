@@ -132,10 +132,7 @@ namespace Jotunn.Managers
         public static bool IsHeadless() => false;
     }
 
-    public class ConfigurationSynchronizationEventArgs : EventArgs
-    {
-        public bool InitialSynchronization { get; set; }
-    }
+    public class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public class SynchronizationManager
     {
@@ -144,13 +141,13 @@ namespace Jotunn.Managers
 
         /// <summary>The server's admin values arrive: each admin-only setting named takes its value, then
         /// the event is raised.</summary>
-        public void ReceiveAdminValues(ConfigFile config, IEnumerable<(string section, string key, string value)> values, bool initial = false)
+        public void ReceiveAdminValues(ConfigFile config, IEnumerable<(string section, string key, string value)> values)
         {
             foreach (var (section, key, value) in values)
                 if (config[section, key] is ConfigEntryBase e
                     && e.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly == true))
                     e.SetSerializedValue(value);
-            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
         }
     }
 }

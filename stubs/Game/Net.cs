@@ -35,7 +35,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public static ZDOID None => default;
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -63,7 +62,6 @@ public class ZDO
     public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;
     public bool IsOwner() => _owner == ZNet.GetUID();
-    public int GetPrefab() => m_prefab;
 
     private T Get<T>(int hash, T defaultValue) => _values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -72,21 +70,13 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
 
     public void Set(int hash, int value) => _values[hash] = value;
     public void Set(int hash, long value) => _values[hash] = value;
     public void Set(int hash, float value) => _values[hash] = value;
     public void Set(int hash, bool value) => _values[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => _values[hash] = value;
-    public void Set(int hash, Vector3 value) => _values[hash] = value;
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
 }
 
 /// <summary>Bytes written and read in order, as they cross the network.</summary>
@@ -109,21 +99,16 @@ public class ZPackage
     public byte[] GetArray() => _stream.ToArray();
     public int GetPos() => (int)_stream.Position;
     public void SetPos(int pos) => _stream.Position = pos;
-    public int Size() => (int)_stream.Length;
 
     public void Write(int data) => _writer.Write(data);
-    public void Write(uint data) => _writer.Write(data);
     public void Write(long data) => _writer.Write(data);
-    public void Write(float data) => _writer.Write(data);
     public void Write(bool data) => _writer.Write(data);
     public void Write(string data) => _writer.Write(data ?? "");
     public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
     public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
 
     public int ReadInt() => _reader.ReadInt32();
-    public uint ReadUInt() => _reader.ReadUInt32();
     public long ReadLong() => _reader.ReadInt64();
-    public float ReadSingle() => _reader.ReadSingle();
     public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
@@ -155,7 +140,6 @@ public class ZNetView : MonoBehaviour
     internal void ResetZDO() => _zdo = null;
     public bool IsOwner() => _zdo != null && _zdo.IsOwner();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
@@ -176,11 +160,8 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     private readonly Dictionary<string, Delegate> _functions = new Dictionary<string, Delegate>();
 
-    public void Register(string name, Action<long> f) => _functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => _functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => _functions[name] = f;
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (Reaches(targetPeerID) && _functions.TryGetValue(methodName, out var f)) Call(f, parameters);

@@ -41,7 +41,6 @@ namespace UnityEngine
             return (T)map[original];
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Frames.Find<T>(false);
-        public static void DontDestroyOnLoad(Object target) { }
     }
 
     public sealed class GameObject : Object
@@ -60,7 +59,6 @@ namespace UnityEngine
             Frames.s_objects.Add(this);
         }
 
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -85,7 +83,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
         public T GetComponentInParent<T>()
         {
@@ -93,7 +90,6 @@ namespace UnityEngine
                 if (t.gameObject.GetComponent<T>() is T c) return c;
             return default;
         }
-        public T GetComponentInChildren<T>() => transform.Tree().Select(t => t.gameObject.GetComponent<T>()).FirstOrDefault(c => c != null);
     }
 
     public class Component : Object
@@ -103,10 +99,8 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         internal void Attach(GameObject go) => gameObject = go;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
     }
 
     public class Behaviour : Component
@@ -118,7 +112,6 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_started;
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.Start(this, routine);
-        public void StopAllCoroutines() => Frames.s_routines.RemoveAll(r => r.m_owner == this);
     }
 
     public class ScriptableObject : Object
@@ -142,8 +135,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Tree() => new[] { this }.Concat(_children.SelectMany(c => c.Tree()));
@@ -200,7 +191,6 @@ namespace UnityEngine
         internal static double s_time;
         public static float time => (float)s_time;
         public static float realtimeSinceStartup => (float)s_time;
-        public static float deltaTime => Frames.Delta;
         public static int frameCount { get; internal set; }
     }
 
@@ -447,25 +437,15 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(message, LogType.Log);
-        public static void LogWarning(object message) => Write(message, LogType.Warning);
-        public static void LogError(object message) => Write(message, LogType.Error);
         public static void LogException(Exception e)
         {
             Console.WriteLine(e);
             Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
-        }
-        private static void Write(object message, LogType type)
-        {
-            Console.WriteLine(message);
-            Application.Log(message?.ToString(), "", type);
-        }
-    }
+        }    }
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
-        public static void InitState(int seed) => s_random = new System.Random(seed);
+        private static readonly System.Random s_random = new System.Random();
         public static float value => (float)s_random.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : s_random.Next(min, max);
@@ -516,18 +496,15 @@ namespace UnityEngine
         public Material(Shader shader) { name = shader?.name ?? ""; }
     }
 
+    /// <summary>No renderer here: textures and sprites hold no pixels.</summary>
     public class Texture2D : Object
     {
-        public int width { get; }
-        public int height { get; }
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class Mesh : Object
@@ -542,7 +519,6 @@ namespace UnityEngine
         }
         public int[] triangles => _subMeshes.SelectMany(t => t).ToArray();
         public void SetTriangles(List<int> triangles, int submesh) => _subMeshes[submesh] = triangles.ToArray();
-        public int[] GetTriangles(int submesh) => _subMeshes[submesh];
     }
 
     public class MeshFilter : Component
