@@ -143,7 +143,8 @@ namespace MonsterLeash.Dev
 
         private void Note(string s) => _report.Add("  " + s);
 
-        /// <summary>Runs a step; an exception counts as a failure and ends only that step.</summary>
+        /// <summary>Runs a step; an exception counts as a failure and ends only that step. A nested
+        /// step that it yields, such as Stage or WaitFor, is run the same way.</summary>
         private IEnumerator Safe(IEnumerator inner)
         {
             // C# does not allow yield return inside a try that has a catch, so MoveNext and
@@ -164,7 +165,7 @@ namespace MonsterLeash.Dev
                     _fail++;
                     yield break;
                 }
-                yield return current;
+                yield return current is IEnumerator nested ? Safe(nested) : current;
             }
         }
 
