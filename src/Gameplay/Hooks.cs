@@ -289,7 +289,7 @@ namespace MonsterLeash.Gameplay
             /// Above Harmony's normal priority of 400, so this prefix runs before default-priority
             /// prefixes and can skip the original.
             /// </summary>
-            [HarmonyPriority(600)]
+            [HarmonyPriority(Priority.High)]
             private static bool Prefix(AnimalLeash.Gameplay.Leash __instance, Player p, ItemDrop.ItemData item, ref bool __result)
             {
                 // Cleared on every call so a rank or beast from an earlier use never carries over.
@@ -346,9 +346,9 @@ namespace MonsterLeash.Gameplay
                 if (!__instance.IsOwner || pkg == null) return;
                 // Reads the first int without consuming it and puts the read position back, so the
                 // original RPC_Request still parses the package from where it started. Only
-                // requests whose first int is 1 go on.
+                // requests whose first int is the put-on go on.
                 int at = pkg.GetPos(); int op = pkg.ReadInt(); pkg.SetPos(at);
-                if (op != 1) return;
+                if (op != (int)LeashOp.PutOn) return;
                 Wild w = __instance.GetComponent<Wild>();
                 if (w != null && w.BeforePutOn(sender)) __state = w;
             }
@@ -486,7 +486,7 @@ namespace MonsterLeash.Gameplay
             /// After Animal Leash's own postfix, so a leash it already added is seen and not
             /// attached twice.
             /// </summary>
-            [HarmonyAfter("zap.animalleash")]
+            [HarmonyAfter(MonsterLeashPlugin.AnimalLeashGuid)]
             private static void Postfix(BaseAI __instance)
             {
                 try
@@ -543,8 +543,8 @@ namespace MonsterLeash.Gameplay
         [HarmonyPatch(typeof(Character), "GetHoverText")]
         private static class WildHover
         {
-            [HarmonyAfter("zap.animalleash")]
-            [HarmonyPriority(200)]
+            [HarmonyAfter(MonsterLeashPlugin.AnimalLeashGuid)]
+            [HarmonyPriority(Priority.Low)]
             private static void Postfix(Character __instance, ref string __result)
             {
                 try
@@ -600,7 +600,7 @@ namespace MonsterLeash.Gameplay
                 if (op != AnimalLeash.Gameplay.LeashOp.PutOn) return;
                 try
                 {
-                    __instance.NView.InvokeRPC("ML_PutOn", rank, _usingWild);
+                    __instance.NView.InvokeRPC(Keys.RpcPutOn, rank, _usingWild);
                 }
                 catch (Exception e)
                 {

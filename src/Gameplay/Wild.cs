@@ -43,8 +43,8 @@ namespace MonsterLeash.Gameplay
                 return;
             }
 
-            _nview.Register<int, bool>("ML_PutOn", RPC_PutOn);
-            _nview.Register<long, int>("ML_Pull", RPC_Pull);
+            _nview.Register<int, bool>(Keys.RpcPutOn, RPC_PutOn);
+            _nview.Register<long, int>(Keys.RpcPull, RPC_Pull);
         }
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace MonsterLeash.Gameplay
                 holder = Leash.HolderId;
             }
 
-            _nview.InvokeRPC(ZNetView.Everybody, "ML_Pull", holder, (int)o);
+            _nview.InvokeRPC(ZNetView.Everybody, Keys.RpcPull, holder, (int)o);
         }
 
         private void RPC_Pull(long sender, long holderId, int outcome)
