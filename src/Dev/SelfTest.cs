@@ -1324,7 +1324,7 @@ namespace MonsterLeash.Dev
             var p = Player.m_localPlayer;
             p.SetGhostMode(true);
             // The configured stations are copied first and written back after the last rank.
-            var original = ((string[])Cfg.Station.Select(e => (string)e.Value).ToArray().Clone());
+            var original = Cfg.Station.Select(e => e.Value).ToArray();
             for (int i = 0; i < 17; i++)
             {
                 var kv = AnimalLeash.Core.RecipeText.Station(original[i]);

@@ -84,8 +84,7 @@ namespace MonsterLeash.Gameplay
 
         public static void GiveBack(Player p, AnimalLeash.Gameplay.Leash.Pending q)
         {
-            int rank;
-            if (q != null && PendingRanks.TryGetValue(q, out rank))
+            if (q != null && PendingRanks.TryGetValue(q, out int rank))
             {
                 PendingRanks.Remove(q);
                 Item.Give(p, rank);

@@ -272,8 +272,7 @@ namespace MonsterLeash.Gameplay
                             allReqs.Add(req);
                             Amounts[req] = new int[18];
                         }
-                        int rankAmount = kv.Value;
-                        Amounts[reqByItem[kv.Key]][r] = rankAmount;
+                        Amounts[req][r] = kv.Value;
                     }
                 }
 

@@ -114,12 +114,10 @@ namespace MonsterLeash.Gameplay
             // entry is removed either way.
             _asked.TryGetValue(sender, out var ask);
             _asked.Remove(sender);
-            int rank = ask.rank;
-            bool wild = ask.wild;
 
             // Rank is stored even when the monster is not made wild.
-            Zdo.Set(Keys.Rank, rank);
-            bool on = wild && !Character.IsTamed() && Hooks.Refusal(Character, rank) == null;
+            Zdo.Set(Keys.Rank, ask.rank);
+            bool on = ask.wild && !Character.IsTamed() && Hooks.Refusal(Character, ask.rank) == null;
             Zdo.Set(Keys.Wild, on);
             return on;
         }
@@ -136,7 +134,7 @@ namespace MonsterLeash.Gameplay
 
             Zdo.Set(Keys.Subdued, false);
             // This restarts the struggle from the full time with no struggles done.
-            Zdo.Set(Keys.Left, (float)Cfg.StruggleSeconds.Value);
+            Zdo.Set(Keys.Left, Cfg.StruggleSeconds.Value);
             Zdo.Set(Keys.Done, 0);
             Zdo.Set(Keys.Kept, true);
             _noneSince = -1;
@@ -341,8 +339,7 @@ namespace MonsterLeash.Gameplay
             Broadcast(PullOutcome.Pulled);
             // The stagger points away from the holder on the ground plane. Within 0.1 m it uses
             // the monster's back instead.
-            Vector3 u = HolderPosition(out _);
-            Vector3 dir = transform.position - u;
+            Vector3 dir = transform.position - HolderPosition(out _);
             dir.y = 0;
             if (dir.sqrMagnitude < 0.01f)
             {
@@ -360,8 +357,7 @@ namespace MonsterLeash.Gameplay
                 return;
             }
 
-            Player holder;
-            HolderPosition(out holder);
+            HolderPosition(out Player holder);
             long who = Leash.HolderId;
             // Rank is read before it is zeroed below, and the holder before the leash is set to
             // None.
