@@ -794,7 +794,7 @@ namespace MonsterLeash.Dev
             yield return MainShot("lead_01_troll", Look(Vector3.Lerp(p.transform.position, troll.transform.position, 0.5f) + Vector3.up * 1.5f, 110f, 10f, 3f));
 
             // Waits up to 30 s for a struggle set to 24 s, which leaves 6 s to spare.
-            yield return WaitFor(() => w.Subdued, MpStruggleSeconds);
+            yield return WaitFor(() => w.Subdued, 30f);
             Check(w.Subdued, "after its time it is subdued");
             Check(pulls == 4, "it pulled at the leash four times: " + pulls);
             Check(l.State == AnimalLeash.Gameplay.LeashState.Led, "still on the leash: " + l.State);
@@ -1357,9 +1357,9 @@ namespace MonsterLeash.Dev
             {
                 // The step from rank to next is made at next's station and with next's cost.
                 var next = rank + 1;
-                var recipe2 = AnimalLeash.Core.RecipeText.Station(MonsterLeash.Core.RankRecipes.Station[next - 1]);
-                string sname = recipe2.Key;
-                CraftingStation at2 = station[sname];
+                var nextStation = AnimalLeash.Core.RecipeText.Station(MonsterLeash.Core.RankRecipes.Station[next - 1]);
+                string sname = nextStation.Key;
+                CraftingStation bench = station[sname];
                 // an empty inventory, then exactly what is asked for
                 foreach (var old in p.GetInventory().GetAllItems().ToList()) p.GetInventory().RemoveItem(old);
                 GiveMonsterLeash(rank);
@@ -1367,10 +1367,10 @@ namespace MonsterLeash.Dev
                 foreach (var kv in cost) p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(kv.Key), kv.Value);
                 // The player stands 1.4 m on the station's south side; the station was placed
                 // turned 180°, facing that side.
-                Stand(p, at2.transform.position + new Vector3(0f, 0f, -1.4f));
+                Stand(p, bench.transform.position + new Vector3(0f, 0f, -1.4f));
                 yield return new WaitForSecondsRealtime(0.6f);
-                p.SetLookDir((at2.transform.position - p.transform.position).normalized);
-                at2.Interact(p, false, false);
+                p.SetLookDir((bench.transform.position - p.transform.position).normalized);
+                bench.Interact(p, false, false);
                 yield return new WaitForSecondsRealtime(0.6f);
 
                 gui.OnTabUpgradePressed();
@@ -1569,15 +1569,15 @@ namespace MonsterLeash.Dev
             UseOn(elder, 5);
             var le = Leash.Of(elder.gameObject);
             yield return WaitFor(() => le != null && le.State == AnimalLeash.Gameplay.LeashState.Led, 3f);
-            var moverd = elder.m_body;
-            Note($"Elder: walk {elder.m_walkSpeed} run {elder.m_runSpeed} speed {elder.m_speed} mass {moverd?.mass} kinematic {moverd?.isKinematic} radius {Leash.BodyRadiusOf(elder):0.00} rope {le?.RopeLength:0.00} distance {Utils.DistanceXZ(elder.transform.position, p.transform.position):0.0}");
+            var body = elder.m_body;
+            Note($"Elder: walk {elder.m_walkSpeed} run {elder.m_runSpeed} speed {elder.m_speed} mass {body?.mass} kinematic {body?.isKinematic} radius {Leash.BodyRadiusOf(elder):0.00} rope {le?.RopeLength:0.00} distance {Utils.DistanceXZ(elder.transform.position, p.transform.position):0.0}");
             if (le != null && le.State == AnimalLeash.Gameplay.LeashState.Led)
             {
                 // Seven one-second walks, stopping early if the Elder leaves the leash.
                 for (int i = 0; i < 7; i++)
                 {
                     yield return WalkWatch(Vector3.left, 1f, false, le, x => { });
-                    Note($"Elder t{i}: state {le.State} distance {Utils.DistanceXZ(elder.transform.position, p.transform.position):0.0} vel {moverd?.linearVelocity}");
+                    Note($"Elder t{i}: state {le.State} distance {Utils.DistanceXZ(elder.transform.position, p.transform.position):0.0} vel {body?.linearVelocity}");
                     if (le.State != AnimalLeash.Gameplay.LeashState.Led) break;
                 }
                 yield return new WaitForSecondsRealtime(1f);

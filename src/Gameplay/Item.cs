@@ -329,8 +329,8 @@ namespace MonsterLeash.Gameplay
             {
                 string next = Ranks.NamesAt(rank+1, false), nextBoss = Ranks.NamesAt(rank+1, true);
                 // A comma goes between the two lists only when both are non-empty.
-                string nx = next.Length > 0 && nextBoss.Length > 0 ? next + ", " + nextBoss : next + nextBoss;
-                if (nx.Length > 0) sb.Append('\n').Append(Lang.T("ml_tt_next", rank+1, nx));
+                string added = next.Length > 0 && nextBoss.Length > 0 ? next + ", " + nextBoss : next + nextBoss;
+                if (added.Length > 0) sb.Append('\n').Append(Lang.T("ml_tt_next", rank+1, added));
             }
             return sb.ToString();
         }
@@ -371,9 +371,9 @@ namespace MonsterLeash.Gameplay
             {
                 // The empty check gives a quick exit for every other requirement in the game while
                 // no leash recipe exists.
-                if (Amounts.Count == 0 || !Amounts.TryGetValue(__instance, out var one)) return;
+                if (Amounts.Count == 0 || !Amounts.TryGetValue(__instance, out var perRank)) return;
                 // A rank that does not list this item costs zero of it.
-                __result = one[RankRecipes.Clamp(qualityLevel)];
+                __result = perRank[RankRecipes.Clamp(qualityLevel)];
             }
         }
 
