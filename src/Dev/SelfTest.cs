@@ -33,7 +33,7 @@ namespace MonsterLeash.Dev
 
         /// <summary>Seam for tests: with it set, a wild creature's pulls use this answer
         /// (true: it breaks free) instead of the real roll. Only the dev tests ever set it.</summary>
-        public static System.Func<Wild, bool, bool> ForcePull;
+        public static Func<Wild, bool, bool> ForcePull;
 
         // what the multiplayer test server is configured with
         private const float MpStruggleSeconds = 30f;
@@ -632,11 +632,11 @@ namespace MonsterLeash.Dev
             for (int rank = 1; rank <= 17 && first != null; rank++)
             {
                 // Rank r reads entry r - 1 of the station and cost tables.
-                var want = AnimalLeash.Core.RecipeText.Station(MonsterLeash.Core.RankRecipes.Station[rank - 1]);
+                var want = AnimalLeash.Core.RecipeText.Station(RankRecipes.Station[rank - 1]);
                 var station = first.GetRequiredStation(rank);
                 int level = first.GetRequiredStationLevel(rank);
                 stations &= station != null && station.name == want.Key && level == want.Value;
-                var cost = AnimalLeash.Core.RecipeText.Parse(MonsterLeash.Core.RankRecipes.Cost[rank - 1]);
+                var cost = AnimalLeash.Core.RecipeText.Parse(RankRecipes.Cost[rank - 1]);
                 // Only materials with a nonzero amount at this rank are compared, so the match
                 // must be exact both ways: nothing missing and nothing extra.
                 var have = first.m_resources.Where(q => q.GetAmount(rank) > 0).ToDictionary(q => q.m_resItem.name, q => q.GetAmount(rank));
@@ -680,7 +680,7 @@ namespace MonsterLeash.Dev
             // every material that is not mined or bought is dropped by a creature the rank can hold
             var notDropped = new[] { "Bronze", "Iron", "Silver", "BlackMetal", "FlametalNew", "Gold", "NornThread", "JuteRed" };
             for (int rank = 1; rank <= 17; rank++)
-                foreach (var kv in AnimalLeash.Core.RecipeText.Parse(MonsterLeash.Core.RankRecipes.Cost[rank - 1]))
+                foreach (var kv in AnimalLeash.Core.RecipeText.Parse(RankRecipes.Cost[rank - 1]))
                 {
                     if (notDropped.Contains(kv.Key)) continue;
                     // Only vanilla-table creatures whose rank is at most this rank count; for rank
@@ -1004,7 +1004,7 @@ namespace MonsterLeash.Dev
         /// </summary>
         private static int MonsterLeashes(int rank = 0) =>
             Player.m_localPlayer.GetInventory().GetAllItems().Count(i =>
-                MonsterLeash.Gameplay.Item.Is(i) && (rank == 0 || i.m_quality == rank));
+                Item.Is(i) && (rank == 0 || i.m_quality == rank));
 
         /// <summary>Uses the inventory's leash of this rank on a creature by hovering it and
         /// using the item; true when a leash was spent.</summary>
@@ -1013,7 +1013,7 @@ namespace MonsterLeash.Dev
             var p = Player.m_localPlayer;
             var inv = p.GetInventory();
             var item = inv.GetAllItems().FirstOrDefault(i =>
-                MonsterLeash.Gameplay.Item.Is(i) && i.m_quality == rank);
+                Item.Is(i) && i.m_quality == rank);
             if (item == null || c == null) { _report.Add("no rank " + rank + " monster leash in the inventory"); return false; }
             int had = MonsterLeashes(rank);
             // Setting the hover makes UseItem aim at this creature, as if the crosshair were on
@@ -1104,9 +1104,9 @@ namespace MonsterLeash.Dev
             // the request itself carries only a look.
             w.RPC_PutOn(4711001, 3, true);     // player A asks with rank 3
             w.RPC_PutOn(4711002, 17, true);    // player B with Gleipnir
-            l.RPC_Request(4711001, Request(AnimalLeash.Gameplay.LeashOp.PutOn, 9100001, "PlayerA", (AnimalLeash.Gameplay.LeashKind)MonsterLeash.Core.RankRecipes.LookOf(3)));
+            l.RPC_Request(4711001, Request(AnimalLeash.Gameplay.LeashOp.PutOn, 9100001, "PlayerA", (AnimalLeash.Gameplay.LeashKind)RankRecipes.LookOf(3)));
             Check(l.State == AnimalLeash.Gameplay.LeashState.Free && !w.IsWild, "player A's rank 3 leash does not hold a troll: " + l.State);
-            l.RPC_Request(4711002, Request(AnimalLeash.Gameplay.LeashOp.PutOn, 9100002, "PlayerB", (AnimalLeash.Gameplay.LeashKind)MonsterLeash.Core.RankRecipes.LookOf(17)));
+            l.RPC_Request(4711002, Request(AnimalLeash.Gameplay.LeashOp.PutOn, 9100002, "PlayerB", (AnimalLeash.Gameplay.LeashKind)RankRecipes.LookOf(17)));
             Check(l.State == AnimalLeash.Gameplay.LeashState.Led && l.HolderId == 9100002, $"player B's Gleipnir does: {l.State} held by {l.HolderId}");
             Check(w.Rank == 17 && w.IsWild, "with B's rank, not A's: " + w.Rank);
             // The struggle was set to 600 s above, so more than 590 s left means it has only just
@@ -1357,13 +1357,13 @@ namespace MonsterLeash.Dev
             {
                 // The step from rank to next is made at next's station and with next's cost.
                 var next = rank + 1;
-                var nextStation = AnimalLeash.Core.RecipeText.Station(MonsterLeash.Core.RankRecipes.Station[next - 1]);
+                var nextStation = AnimalLeash.Core.RecipeText.Station(RankRecipes.Station[next - 1]);
                 string sname = nextStation.Key;
                 CraftingStation bench = station[sname];
                 // an empty inventory, then exactly what is asked for
                 foreach (var old in p.GetInventory().GetAllItems().ToList()) p.GetInventory().RemoveItem(old);
                 GiveMonsterLeash(rank);
-                var cost = AnimalLeash.Core.RecipeText.Parse(MonsterLeash.Core.RankRecipes.Cost[next - 1]);
+                var cost = AnimalLeash.Core.RecipeText.Parse(RankRecipes.Cost[next - 1]);
                 foreach (var kv in cost) p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(kv.Key), kv.Value);
                 // The player stands 1.4 m on the station's south side; the station was placed
                 // turned 180°, facing that side.
@@ -1404,8 +1404,8 @@ namespace MonsterLeash.Dev
                 gui.m_craftUpgradeItem = q[0].ItemData;
                 gui.DoCrafting(p);
                 yield return new WaitForSecondsRealtime(0.4f);
-                var leash = p.GetInventory().GetAllItems().FirstOrDefault(it => MonsterLeash.Gameplay.Item.Is(it));
-                int leftover = p.GetInventory().GetAllItems().Count(it => !MonsterLeash.Gameplay.Item.Is(it));
+                var leash = p.GetInventory().GetAllItems().FirstOrDefault(it => Item.Is(it));
+                int leftover = p.GetInventory().GetAllItems().Count(it => !Item.Is(it));
                 Check(leash != null && leash.m_quality == next && leftover == 0,
                     $"upgraded to rank {next}, every material used: rank {leash?.m_quality}, {leftover} items left");
                 gui.Hide();
@@ -1608,7 +1608,7 @@ namespace MonsterLeash.Dev
                 Note(kind + " components: " + string.Join(", ", creature.GetComponents<MonoBehaviour>().Select(m => m.GetType().FullName)));
                 // Each creature gets a leash of exactly its own rank, so none is refused for being
                 // too low.
-                int rank = MonsterLeash.Gameplay.Ranks.For(creature).Rank;
+                int rank = Ranks.For(creature).Rank;
                 GiveMonsterLeash(rank);
                 UseOn(creature, rank);
                 var lc = Leash.Of(creature.gameObject);

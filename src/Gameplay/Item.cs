@@ -238,55 +238,55 @@ namespace MonsterLeash.Gameplay
                         distinct.Add(at[r].station);
                 foreach (var station in distinct)
                 {
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                // The first recipe keeps the plain name; later ones add their station's name.
-                recipe.name = "Recipe_ML_MonsterLeash" + (Recipes.Count == 0 ? "" : "_" + station.name);
-                recipe.m_item               = itemDrop.GetComponent<ItemDrop>();
-                recipe.m_amount             = 1;
-                recipe.m_enabled            = true;
-                recipe.m_craftingStation    = station;
-                recipe.m_repairStation      = station;
-                // Only the first recipe takes rank one's level from the configuration. The others
-                // start at level 1, and for ranks above one the Level patch supplies the level.
-                recipe.m_minStationLevel    = Recipes.Count == 0 ? at[1].level : 1;
+                    var recipe = ScriptableObject.CreateInstance<Recipe>();
+                    // The first recipe keeps the plain name; later ones add their station's name.
+                    recipe.name = "Recipe_ML_MonsterLeash" + (Recipes.Count == 0 ? "" : "_" + station.name);
+                    recipe.m_item               = itemDrop.GetComponent<ItemDrop>();
+                    recipe.m_amount             = 1;
+                    recipe.m_enabled            = true;
+                    recipe.m_craftingStation    = station;
+                    recipe.m_repairStation      = station;
+                    // Only the first recipe takes rank one's level from the configuration. The others
+                    // start at level 1, and for ranks above one the Level patch supplies the level.
+                    recipe.m_minStationLevel    = Recipes.Count == 0 ? at[1].level : 1;
 
-                // The union of all rank costs, with each rank's amount per item
-                var allReqs = new List<Piece.Requirement>();
-                var reqByItem = new Dictionary<string, Piece.Requirement>();
-                // Each recipe carries the union of every rank's items, not only those of the ranks
-                // made at its station. A rank that does not list an item needs zero of it, and a
-                // repeated item within one rank keeps the later amount.
-                for (int r = 1; r <= 17; r++)
-                {
-                    foreach (var kv in costs[r])
+                    // The union of all rank costs, with each rank's amount per item
+                    var allReqs = new List<Piece.Requirement>();
+                    var reqByItem = new Dictionary<string, Piece.Requirement>();
+                    // Each recipe carries the union of every rank's items, not only those of the ranks
+                    // made at its station. A rank that does not list an item needs zero of it, and a
+                    // repeated item within one rank keeps the later amount.
+                    for (int r = 1; r <= 17; r++)
                     {
-                        if (!reqByItem.TryGetValue(kv.Key, out var req))
+                        foreach (var kv in costs[r])
                         {
-                            req = new Piece.Requirement {
-                                m_resItem = db.GetItemPrefab(kv.Key).GetComponent<ItemDrop>(),
-                                m_amount = 0,
-                                m_amountPerLevel = 0,
-                                m_recover = false
-                            };
-                            reqByItem[kv.Key] = req;
-                            allReqs.Add(req);
-                            Amounts[req] = new int[18];
+                            if (!reqByItem.TryGetValue(kv.Key, out var req))
+                            {
+                                req = new Piece.Requirement {
+                                    m_resItem = db.GetItemPrefab(kv.Key).GetComponent<ItemDrop>(),
+                                    m_amount = 0,
+                                    m_amountPerLevel = 0,
+                                    m_recover = false
+                                };
+                                reqByItem[kv.Key] = req;
+                                allReqs.Add(req);
+                                Amounts[req] = new int[18];
+                            }
+                            Amounts[req][r] = kv.Value;
                         }
-                        Amounts[req][r] = kv.Value;
                     }
-                }
 
-                // The base amount is rank one's
-                foreach (var req in allReqs)
-                    req.m_amount = Amounts[req][1];
+                    // The base amount is rank one's
+                    foreach (var req in allReqs)
+                        req.m_amount = Amounts[req][1];
 
-                recipe.m_resources = allReqs.ToArray();
+                    recipe.m_resources = allReqs.ToArray();
 
-                db.m_recipes.Add(recipe);
-                Recipes.Add(recipe);
-                // Every recipe shares the same per-rank array, so a rank resolves to the same
-                // station from any of them.
-                Stations[recipe] = at;
+                    db.m_recipes.Add(recipe);
+                    Recipes.Add(recipe);
+                    // Every recipe shares the same per-rank array, so a rank resolves to the same
+                    // station from any of them.
+                    Stations[recipe] = at;
                 }
             }
             catch(Exception e)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BepInEx.Logging;
 using Jotunn;
+using MonsterLeash.Core;
 using UnityEngine;
 
 namespace MonsterLeash.Gameplay
@@ -28,24 +29,24 @@ namespace MonsterLeash.Gameplay
     /// </summary>
     public static class Ranks
     {
-        static readonly Dictionary<string, MonsterLeash.Core.RankNeed> Cache =
-            new Dictionary<string, MonsterLeash.Core.RankNeed>();
+        static readonly Dictionary<string, RankNeed> Cache =
+            new Dictionary<string, RankNeed>();
         static string _cacheRanks, _cacheNever;
 
-        public static MonsterLeash.Core.RankNeed For(Character c)
+        public static RankNeed For(Character c)
         {
             // Null and player characters get rank 0, not boss.
-            if (c == null || c.IsPlayer()) return new MonsterLeash.Core.RankNeed(0, false);
+            if (c == null || c.IsPlayer()) return new RankNeed(0, false);
 
             // Timed summons, players, player-spawned creatures and training
             // dummies never qualify.
-            if (c.GetComponent<CharacterTimedDestruction>() != null) return new MonsterLeash.Core.RankNeed(0, false);
+            if (c.GetComponent<CharacterTimedDestruction>() != null) return new RankNeed(0, false);
             switch (c.m_faction)
             {
                 case Character.Faction.Players:
                 case Character.Faction.PlayerSpawned:
                 case Character.Faction.TrainingDummy:
-                    return new MonsterLeash.Core.RankNeed(0, false);
+                    return new RankNeed(0, false);
             }
 
             // The table decides from the prefab, its health, the boss flag and
@@ -54,15 +55,14 @@ namespace MonsterLeash.Gameplay
                        c.m_faction == Character.Faction.Boss);
         }
 
-        public static MonsterLeash.Core.RankNeed For(string prefab, float health, bool boss, bool bossFaction)
+        public static RankNeed For(string prefab, float health, bool boss, bool bossFaction)
         {
             // Cached per prefab; cleared when the rank or never lists change.
-            if ((!ReferenceEquals(Cfg.Ranks.Value, _cacheRanks) && Cfg.Ranks.Value != _cacheRanks)
-                || (!ReferenceEquals(Cfg.Never.Value, _cacheNever) && Cfg.Never.Value != _cacheNever))
+            if (Cfg.Ranks.Value != _cacheRanks || Cfg.Never.Value != _cacheNever)
             { Cache.Clear(); _cacheRanks = Cfg.Ranks.Value; _cacheNever = Cfg.Never.Value; }
 
             if (Cache.TryGetValue(prefab, out var got)) return got;
-            got = MonsterLeash.Core.RankTable.For(prefab, Cfg.OverrideMap, Cfg.NeverSet, health, boss, bossFaction,
+            got = RankTable.For(prefab, Cfg.OverrideMap, Cfg.NeverSet, health, boss, bossFaction,
                                                   BiomesOf(prefab));
             Cache[prefab] = got;
             return got;
@@ -74,7 +74,7 @@ namespace MonsterLeash.Gameplay
 
         // The biomes a creature spawns in, from the enabled spawn lists; null
         // when it spawns in none of them.
-        static System.Collections.Generic.IEnumerable<string> BiomesOf(string prefab)
+        static IEnumerable<string> BiomesOf(string prefab)
         {
             if (_biomes == null)
             {
@@ -89,9 +89,8 @@ namespace MonsterLeash.Gameplay
                             if (!_biomes.TryGetValue(sp.m_prefab.name, out var s)) _biomes[sp.m_prefab.name] = s = new HashSet<string>();
                             // Every set bit of the spawner's biome flags adds that biome's name; a
                             // Meadows|BlackForest spawner adds both. None is excluded.
-                            foreach (var b in System.Enum.GetValues(typeof(Heightmap.Biome)))
-                                if ((b is Heightmap.Biome bio)
-                                    && bio != Heightmap.Biome.None
+                            foreach (Heightmap.Biome bio in System.Enum.GetValues(typeof(Heightmap.Biome)))
+                                if (bio != Heightmap.Biome.None
                                     && (sp.m_biome & bio) != 0)
                                     s.Add(bio.ToString());
                         }
@@ -112,7 +111,7 @@ namespace MonsterLeash.Gameplay
             var names = new List<string>();
             var seen = new HashSet<string>();
 
-            foreach (var kv in MonsterLeash.Core.RankTable.Vanilla)
+            foreach (var kv in RankTable.Vanilla)
             {
                 if (kv.Value.Boss != bosses) continue;
                 // The table is asked with zero health and no boss faction. A creature is listed
